@@ -15,7 +15,7 @@ namespace AutoUpdateExe
 
         static void Main(string[] args)
         {
-            if (!File.Exists(String.Format("{0}\\{1}", _tempFolderPath, _updateInfoFileName)))
+            if (!File.Exists(Path.Combine(_tempFolderPath, _updateInfoFileName)))
                 return;
 
             Console.WriteLine("Starting intallation in 3 seconds..");
@@ -30,7 +30,11 @@ namespace AutoUpdateExe
                 Console.WriteLine("Press any key to close..");
                 Console.ReadKey();
             }
-            Process.Start(_logFileName);
+            try
+            {
+                Process.Start(_logFileName);
+            }
+            catch { }
         }
 
         private static void doUpdate()
@@ -47,7 +51,7 @@ namespace AutoUpdateExe
 
             string parentFileOriginalName = null;
 
-            foreach (string line in File.ReadAllLines(String.Format("{0}\\{1}", _tempFolderPath, _updateInfoFileName)))
+            foreach (string line in File.ReadAllLines(Path.Combine(_tempFolderPath, _updateInfoFileName)))
             {
                 string[] lineParts = line.Split(':');
                 string fileName = lineParts[0];
@@ -89,7 +93,7 @@ namespace AutoUpdateExe
                 throw new Exception(String.Format("File '{0}' is outside the application folder.", fileName));
             }
 
-            string updateNewFileName = String.Format("{0}\\{1}", _tempFolderPath, fileName);
+            string updateNewFileName = Path.Combine(_tempFolderPath, fileName);
 
             log(String.Format("Installing '{0}'", updateNewFileName));
 
@@ -102,7 +106,7 @@ namespace AutoUpdateExe
                 {
                     throw new Exception(String.Format("File '{0}' is outside the application folder.", fileName));
                 }
-                File.Move(String.Format("{0}\\{1}", _tempFolderPath, parentFileName), updateNewFileName);
+                File.Move(Path.Combine(_tempFolderPath, parentFileName), updateNewFileName);
             }
 
             if (File.Exists(fileName))
@@ -125,11 +129,11 @@ namespace AutoUpdateExe
                         string backupDir = Path.GetDirectoryName(fileName);
                         string backupFileName = String.Format("{0}", Path.GetFileName(fileName));
                         int backupNo = 0;
-                        string backupFileNameFull = String.Format(@"{0}\{1}.bak{2}", backupDir, backupFileName, backupNo);
+                        string backupFileNameFull = Path.Combine(backupDir, String.Format("{0}.bak{1}", backupFileName, backupNo));
                         
                         while (File.Exists(backupFileNameFull)) { 
                             backupNo++;
-                            backupFileNameFull = String.Format(@"{0}\{1}.bak{2}", backupDir, backupFileName, backupNo);
+                            backupFileNameFull = Path.Combine(backupDir, String.Format("{0}.bak{1}", backupFileName, backupNo));
                         }
                         log("Backing up original file");
                         File.Copy(fileName, backupFileNameFull);
@@ -140,9 +144,9 @@ namespace AutoUpdateExe
                 File.Delete(fileName);
             }
 
-            if (fileName.Contains('\\'))
+            if (fileName.Contains(Path.DirectorySeparatorChar))
             {
-                string fileFolder = fileName.Remove(fileName.LastIndexOf('\\'));
+                string fileFolder = fileName.Remove(fileName.LastIndexOf(Path.DirectorySeparatorChar));
 
                 if (!Directory.Exists(fileFolder))
                 {
@@ -164,7 +168,7 @@ namespace AutoUpdateExe
 
         private static bool isFilesMatch(string originalName)
         {
-            string updateFileName = String.Format("{0}\\{1}", _tempFolderPath, originalName);
+            string updateFileName = Path.Combine(_tempFolderPath, originalName);
 
             using (MD5 md5 = MD5.Create())
             using (MD5 md52 = MD5.Create())
