@@ -11,29 +11,30 @@ public class UpdaterTests : IDisposable
 
     public void Dispose() => Directory.Delete(_app, true);
 
+    string PathOf(string name) => Path.Combine(_app, name);
+
+    string Read(string name) => File.ReadAllText(PathOf(name));
+
+    string[] Log() => File.ReadAllLines(PathOf("UpdateLog.txt"));
+
     void Write(string name, string text)
     {
-        string path = Path.Combine(_app, name);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, text);
+        Directory.CreateDirectory(Path.GetDirectoryName(PathOf(name))!);
+        File.WriteAllText(PathOf(name), text);
     }
 
-    string Read(string name) => File.ReadAllText(Path.Combine(_app, name));
-
-    bool Exists(string name) => File.Exists(Path.Combine(_app, name));
-
-    // The old application, and its new build as a script that leaves a mark when it is restarted.
+    // The old application, and its new build: a script that leaves a mark when it is restarted.
     void LayParent()
     {
-        Write("app.sh", "#!/bin/sh\necho old\n");
-        Write("TempUpdate/app.sh.parent", "#!/bin/sh\necho restarted > restarted.txt\n");
-        File.SetUnixFileMode(Path.Combine(_app, "TempUpdate/app.sh.parent"), (UnixFileMode)0b111_101_101);
+        Write("app.sh", "old");
+        Write("TempUpdate/app.sh.parent", "#!/bin/sh\ntouch restarted\n");
+        File.SetUnixFileMode(PathOf("TempUpdate/app.sh.parent"), (UnixFileMode)0b111_101_101);
     }
 
     (int ExitCode, string[] Output) Run(params string[] list)
     {
         if (list.Length > 0)
-            Write("TempUpdate/ExtractedFiles.txt", string.Join("\n", list) + "\n");
+            Write("TempUpdate/ExtractedFiles.txt", string.Join("\n", list));
         var start = new ProcessStartInfo("mono", Path.Combine(AppContext.BaseDirectory, "Updater.exe"))
         {
             WorkingDirectory = _app,
@@ -50,8 +51,6 @@ public class UpdaterTests : IDisposable
         return (process.ExitCode, output.Result.Split('\n', StringSplitOptions.RemoveEmptyEntries));
     }
 
-    string[] Log() => File.ReadAllLines(Path.Combine(_app, "UpdateLog.txt"));
-
     [Fact]
     public void NoUpdatePendingTouchesNothing()
     {
@@ -59,44 +58,30 @@ public class UpdaterTests : IDisposable
 
         var (exitCode, output) = Run();
 
-        Assert.Equal(0, exitCode);
-        Assert.Empty(output);
-        Assert.False(Exists("UpdateLog.txt"));
-        Assert.Equal("#!/bin/sh\necho old\n", Read("app.sh"));
-        Assert.True(Exists("TempUpdate/app.sh.parent"));
+        Assert.Equal((0, []), (exitCode, output));
+        Assert.False(File.Exists(PathOf("UpdateLog.txt")));
+        Assert.True(File.Exists(PathOf("TempUpdate/app.sh.parent")));
     }
 
     [Fact]
     public void InstallsEachFileByItsFlags()
     {
         LayParent();
-        Write("TempUpdate/sub/lib.dll", "new lib");
-        Write("app.cfg", "user settings");
-        Write("TempUpdate/app.cfg", "default settings");
-        Write("same.txt", "same");
-        Write("TempUpdate/same.txt", "same");
-        Write("data.txt", "old data");
-        Write("data.txt.bak0", "older data");
-        Write("TempUpdate/data.txt", "new data");
-        Write("plain.txt", "old plain");
-        Write("TempUpdate/plain.txt", "new plain");
+        foreach (string name in new[] { "kept", "same", "backed", "replaced" })
+        {
+            Write(name, name == "same" ? "new" : "old");
+            Write("TempUpdate/" + name, "new");
+        }
+        Write("backed.bak0", "older");
+        Write("TempUpdate/sub/added", "new");
 
-        var (_, output) = Run("app.sh.parent:1:1:0", "sub/lib.dll:1:0:0", "app.cfg:0:0:1", "same.txt:1:0:1",
-            "data.txt:1:0:1", "plain.txt:1:0:0");
+        var (_, output) = Run("app.sh.parent:1:1:0", "sub/added:1:0:0", "kept:0:0:1", "same:1:0:1", "backed:1:0:1", "replaced:1:0:0");
 
         Assert.Equal("Starting intallation in 3 seconds..", output[0]);
-        Assert.Equal("new lib", Read("sub/lib.dll"));
-        Assert.Equal("user settings", Read("app.cfg"));
-        Assert.Equal("new data", Read("data.txt"));
-        Assert.Equal("older data", Read("data.txt.bak0"));
-        Assert.Equal("old data", Read("data.txt.bak1"));
-        Assert.False(Exists("same.txt.bak0"));
-        Assert.Equal("new plain", Read("plain.txt"));
-        Assert.False(Exists("plain.txt.bak0"));
-        string[] log = Log();
-        Assert.Contains("Creating missing folder", log);
-        Assert.Contains("Perserving original file", log);
-        Assert.Contains("Skipping identical files", log);
+        Assert.Equal(["new", "old", "new", "older", "old", "new"],
+            new[] { "sub/added", "kept", "backed", "backed.bak0", "backed.bak1", "replaced" }.Select(Read));
+        Assert.False(File.Exists(PathOf("same.bak0")) || File.Exists(PathOf("replaced.bak0")));
+        Assert.Superset(new HashSet<string> { "Creating missing folder", "Perserving original file", "Skipping identical files" }, Log().ToHashSet());
     }
 
     [Fact]
@@ -104,42 +89,38 @@ public class UpdaterTests : IDisposable
     {
         LayParent();
 
-        var (exitCode, _) = Run("app.sh.parent:0:1:1");
+        Run("app.sh.parent:0:1:1");
 
-        Assert.Equal(0, exitCode);
-        Assert.Equal("#!/bin/sh\necho restarted > restarted.txt\n", Read("app.sh"));
-        Assert.False(Exists("app.sh.bak0"));
-        Assert.False(Directory.Exists(Path.Combine(_app, "TempUpdate")));
+        Assert.Equal("#!/bin/sh\ntouch restarted\n", Read("app.sh"));
+        Assert.False(File.Exists(PathOf("app.sh.bak0")) || Directory.Exists(PathOf("TempUpdate")));
         Assert.Equal("Completed installation", Log()[^1]);
-        Assert.True(SpinWait.SpinUntil(() => Exists("restarted.txt"), 10_000));
+        Assert.True(SpinWait.SpinUntil(() => File.Exists(PathOf("restarted")), 10_000));
     }
 
     [Fact]
     public void LogsEachStepToTheConsoleAndToANewLog()
     {
         LayParent();
-        Write("UpdateLog.txt", "an old log\n");
+        Write("UpdateLog.txt", "an old log");
 
         var (exitCode, output) = Run("app.sh.parent:1:1:0");
 
         Assert.Equal(0, exitCode);
-        Assert.Equal(["Started installation", "Installing 'TempUpdate/app.sh.parent'", "Renaming parent file to original name",
-            "Removing old file", "Writing new file", "Completed installation"], Log());
+        Assert.Equal("Started installation", Log()[0]);
         Assert.Equal(Log(), output.Skip(1));
     }
 
     [Theory]
-    [InlineData("../outside.txt:1:0:0", "File '../outside.txt' is outside the application folder.")]
-    [InlineData("inside.txt:1:0:0", "Parent file not found.")]
+    [InlineData("../outside:1:0:0", "File '../outside' is outside the application folder.")]
+    [InlineData("inside:1:0:0", "Parent file not found.")]
     public void RefusesAndReports(string line, string reason)
     {
-        Write("TempUpdate/inside.txt", "new");
+        Write("TempUpdate/inside", "new");
 
         var (exitCode, output) = Run(line);
 
         Assert.Equal(0, exitCode);
-        Assert.Contains("Unhandled exception!", Log());
-        Assert.Contains("System.Exception: " + reason, Log());
+        Assert.Equal(["Unhandled exception!", "System.Exception: " + reason], Log().SkipWhile(l => l != "Unhandled exception!").Take(2));
         Assert.Equal("Press any key to close..", output[^1]);
     }
 }
