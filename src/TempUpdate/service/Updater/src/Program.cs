@@ -78,7 +78,10 @@ namespace AutoUpdateExe
                 {
                     Directory.Delete(_tempFolderPath, true);
                 }
-                catch { }
+                catch
+                {
+                    File.Delete(Path.Combine(_tempFolderPath, _updateInfoFileName)); // Else the next start would install again
+                }
             }
 
             Process.Start(parentFileOriginalName);
