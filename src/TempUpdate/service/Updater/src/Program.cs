@@ -130,7 +130,7 @@ namespace AutoUpdateExe
                     {
                         // Make backup
                         string backupDir = Path.GetDirectoryName(fileName);
-                        string backupFileName = String.Format("{0}", Path.GetFileName(fileName));
+                        string backupFileName = Path.GetFileName(fileName);
                         int backupNo = 0;
                         string backupFileNameFull = Path.Combine(backupDir, String.Format("{0}.bak{1}", backupFileName, backupNo));
                         
