@@ -174,9 +174,8 @@ namespace AutoUpdateExe
             string updateFileName = Path.Combine(_tempFolderPath, originalName);
 
             using (MD5 md5 = MD5.Create())
-            using (MD5 md52 = MD5.Create())
                 return md5.ComputeHash(File.ReadAllBytes(originalName))
-                            .SequenceEqual(md52.ComputeHash(File.ReadAllBytes(updateFileName)));
+                            .SequenceEqual(md5.ComputeHash(File.ReadAllBytes(updateFileName)));
         }
 
         private static void log(string text)
